@@ -1,0 +1,62 @@
+/*
+ * The main window: a MIDI file name box with a Browse... button, the Remap button and the output
+ * box that the window's one Remapper reports to for the window's whole life.
+ */
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace MidiRemapper
+{
+    class MainForm : Form
+    {
+        private TextBox fileNameBox = new TextBox { Name = "fileNameBox", Width = 500 };
+        private TextBox outputBox = new TextBox { Name = "outputBox", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
+        private Button remapButton = new Button { Name = "remapButton", Text = "Remap", AutoSize = true };
+        private Remapper remapper;
+
+        public MainForm()
+        {
+            Text = "MidiRemapper";
+            ClientSize = new Size(800, 600);
+
+            Button browseButton = new Button { Name = "browseButton", Text = "Browse...", AutoSize = true };
+            browseButton.Click += BrowseClick;
+            remapButton.Click += RemapClick;
+
+            FlowLayoutPanel filePanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+            filePanel.Controls.AddRange(new Control[] { fileNameBox, browseButton, remapButton });
+
+            // Docking runs from the last added control, so the output box fills what is left.
+            Controls.Add(outputBox);
+            Controls.Add(filePanel);
+
+            remapper = new Remapper(outputBox);
+        }
+
+        private void BrowseClick(object sender, EventArgs e)
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog { Filter = "MIDI files (*.mid)|*.mid" })
+            {
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                    fileNameBox.Text = dialog.FileName;
+            }
+        }
+
+        /// <summary>
+        /// Remaps on a worker thread so the window stays responsive; the remapper's lines reach the
+        /// box through its own Invoke path, and the button is enabled again when the job ends.
+        /// </summary>
+        private void RemapClick(object sender, EventArgs e)
+        {
+            string fileName = fileNameBox.Text;
+            remapButton.Enabled = false;
+            new Thread(() =>
+            {
+                remapper.RemapMIDIFile(fileName, false);
+                BeginInvoke((Action)(() => remapButton.Enabled = true));
+            }).Start();
+        }
+    }
+}
