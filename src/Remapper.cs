@@ -543,7 +543,7 @@ namespace MidiRemapper
                     if (note.CommandCode == MidiCommandCode.NoteOn)
                     {
                         int velocity = ((NoteEvent)note).Velocity;                        
-                        if (velocity < volumeDistribution.Length && velocity != 0)
+                        if (velocity <= volumeDistribution.Length && velocity != 0)
                             volumeDistribution[velocity - 1]++;
                         if (velocity > volumeMax)
                             volumeMax = velocity;
