@@ -206,6 +206,8 @@ namespace MidiRemapper
                             keepSettings = true;
                         if (programSettings.remapPrograms113_120 && ((patch >= 113) && patch <= 120))
                             keepSettings = true;
+                        if (programSettings.remapPrograms121_128 && ((patch >= 121) && patch <= 128))
+                            keepSettings = true;
                         // Percussion removal overrides any group match for the drum channel.
                         if (me.Channel == 10 & programSettings.noPercussion)
                             keepSettings = false;
@@ -309,6 +311,8 @@ namespace MidiRemapper
                             if (programSettings.remapPrograms105_112 && ((patch >= 105) && patch <= 112))
                                 remapPatch = true;
                             if (programSettings.remapPrograms113_120 && ((patch >= 113) && patch <= 120))
+                                remapPatch = true;
+                            if (programSettings.remapPrograms121_128 && ((patch >= 121) && patch <= 128))
                                 remapPatch = true;
 
                             // The event is changed in place, and patch holds the value read
