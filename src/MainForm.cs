@@ -84,7 +84,7 @@ namespace MidiRemapper
             return string.Format("remapPrograms{0}_{1}", group * 8 + 1, group * 8 + 8);
         }
 
-        /// <summary>Writes the controls to Remapper.programSettings, which every job reads.</summary>
+        /// <summary>Writes the controls to Remapper.programSettings, which Remap and Velocities read.</summary>
         private void ApplySettings()
         {
             ProgramSettings settings = Remapper.programSettings;

@@ -14,7 +14,7 @@ namespace MidiRemapper.Tests
         /// </summary>
         private static string Song()
         {
-            return Write("inspect", Tempo(), new MidiEvent[]
+            return Write("inspect", new MidiEvent[]
             {
                 new PatchChangeEvent(0, 2, 30),
                 new NoteOnEvent(0, 2, 60, 40, 240),

@@ -1,8 +1,7 @@
 /*
  * Helpers of the tests: writes small type 1 MIDI files with NAudio, opens the main window and
- * drives its controls by name. The tests share Remapper's static state, so they run one at a time.
+ * finds its controls by name. The tests share Remapper's static state, so they run one at a time.
  */
-using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -15,17 +14,21 @@ namespace MidiRemapper.Tests
 {
     static class TestMidi
     {
-        /// <summary>Writes one track per array, each note-on with its note-off.</summary>
+        /// <summary>
+        /// Writes a track 0 with the tempo, then one track per array, each note-on with its
+        /// note-off.
+        /// </summary>
         public static string Write(string name, params MidiEvent[][] tracks)
         {
             MidiEventCollection events = new MidiEventCollection(1, 480);
+            events.AddEvent(new TempoEvent(500000, 0), 0);
             for (int track = 0; track < tracks.Length; track++)
             {
                 foreach (MidiEvent me in tracks[track])
                 {
-                    events.AddEvent(me, track);
+                    events.AddEvent(me, track + 1);
                     if (me is NoteOnEvent noteOn && noteOn.OffEvent != null)
-                        events.AddEvent(noteOn.OffEvent, track);
+                        events.AddEvent(noteOn.OffEvent, track + 1);
                 }
             }
             events.PrepareForExport();
@@ -40,11 +43,6 @@ namespace MidiRemapper.Tests
         public static string RemappedPath(string path)
         {
             return Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_SoloPiano.mid");
-        }
-
-        public static MidiEvent[] Tempo()
-        {
-            return new MidiEvent[] { new TempoEvent(500000, 0) };
         }
 
         public static MainForm Open(string fileName)
@@ -63,24 +61,6 @@ namespace MidiRemapper.Tests
         public static string Output(Form form)
         {
             return Find<TextBox>(form, "outputBox").Text;
-        }
-
-        /// <summary>Presses Remap and pumps the UI thread until the worker has finished.</summary>
-        public static void Remap(Form form)
-        {
-            Button remap = Find<Button>(form, "remapButton");
-            remap.PerformClick();
-            DateTime limit = DateTime.Now.AddSeconds(30);
-            while (!remap.Enabled && DateTime.Now < limit)
-                Application.DoEvents();
-            Assert.True(remap.Enabled, "the remap did not finish");
-        }
-
-        /// <summary>Every event of the remapped file, with the index of its track.</summary>
-        public static (int track, MidiEvent me)[] ReadRemapped(string path)
-        {
-            MidiFile mfile = new MidiFile(RemappedPath(path), false);
-            return Enumerable.Range(0, mfile.Tracks).SelectMany(t => mfile.Events[t].Select(me => (t, me))).ToArray();
         }
     }
 }
