@@ -28,7 +28,7 @@ namespace MidiRemapper
 
     /// <summary>
     /// Options steering remapping and volume handling; each remapProgramsX_Y flag enables one group
-    /// of eight patch numbers tested against the PatchChangeEvent patch value.
+    /// of eight patch numbers tested against the PatchChangeEvent patch value plus one.
     /// </summary>
     class ProgramSettings
     {
@@ -48,8 +48,8 @@ namespace MidiRemapper
         /// </summary>
         public bool[] excludeChannels = new bool[16] { false, false, false, false, false, false, false, false, false, false, false, false, false, false, false, false };
         /// <summary>
-        /// Groups are tested as patch &lt;= 8, then 9 to 16, and so on, against the patch number
-        /// exactly as NAudio reports it.
+        /// Groups are tested as patch &lt;= 8, then 9 to 16, and so on, against the program number
+        /// 1 to 128, which is NAudio's zero-based patch plus one.
         /// </summary>
         public bool remapPrograms1_8 = true;
         public bool remapPrograms9_16 = false;
@@ -73,8 +73,8 @@ namespace MidiRemapper
         /// </summary>
         public bool volSetChanVol100 = true;
         /// <summary>
-        /// Scales non-drum note-on velocities by 90/127 in VolAdjustMIDIEvents and in the preview
-        /// counts of VolAdjustMIDITracks.
+        /// Scales nonzero non-drum note-on velocities 1 to 127 onto 30 to 90 in VolAdjustMIDIEvents
+        /// and in the preview counts of VolAdjustMIDITracks.
         /// </summary>
         public bool volNormalize30_90 = false;
     }
@@ -168,7 +168,7 @@ namespace MidiRemapper
                     if (me.GetType() == typeof(PatchChangeEvent))
                     {
                         MidiCommandCode code = me.CommandCode;
-                        int patch = ((PatchChangeEvent)me).Patch;
+                        int patch = ((PatchChangeEvent)me).Patch + 1;
 
                         // Set to false for "all un-checked" scenario, where they specifically choose the patches to remap
                         bool keepSettings = false;
@@ -275,7 +275,7 @@ namespace MidiRemapper
                         if (me.Channel != 10)       // Skip over any drum channel code, let's not mess with that
                         {
                             MidiCommandCode code = me.CommandCode;
-                            int patch = ((PatchChangeEvent)me).Patch;
+                            int patch = ((PatchChangeEvent)me).Patch + 1;
 
                             // Set to false for "all not checked" scenario, where they specifically choose the patches to remap
                             bool remapPatch = false;
@@ -315,16 +315,16 @@ namespace MidiRemapper
                             if (programSettings.remapPrograms121_128 && ((patch >= 121) && patch <= 128))
                                 remapPatch = true;
 
-                            // The event is changed in place, and patch holds the value read
-                            // earlier, so the report shows the original number and name.
+                            // The event is changed in place, and patch holds the program number
+                            // read earlier, so the report shows the original NAudio number and name.
                             if (remapPatch && programSettings.changeKeptPatchesTo1)
                             {
-                                ((PatchChangeEvent)me).Patch = 1;
-                                Output(string.Format("Patch {0} {1} on channel {2} changed to Patch 1 Acoustic Piano", patch, PatchChangeEvent.GetPatchName(patch), me.Channel));
+                                ((PatchChangeEvent)me).Patch = 0;
+                                Output(string.Format("Patch {0} {1} on channel {2} changed to Patch 1 Acoustic Piano", patch - 1, PatchChangeEvent.GetPatchName(patch - 1), me.Channel));
                             }
                             else
                             {
-                                Output(string.Format("Patch {0} {1} on channel {2} left unchanged", patch, PatchChangeEvent.GetPatchName(patch), me.Channel));
+                                Output(string.Format("Patch {0} {1} on channel {2} left unchanged", patch - 1, PatchChangeEvent.GetPatchName(patch - 1), me.Channel));
                             }
                         }
                     }
@@ -431,11 +431,10 @@ namespace MidiRemapper
                     // We'll scale any note velocities that are NOT on the drum channel
                     if (note.Channel != 10 && programSettings.volNormalize30_90 && note.CommandCode == MidiCommandCode.NoteOn)
                     {
-                        // The volumeMin terms cancel, so the result is velocity * 90 / 127 in
-                        // integer arithmetic: 127 gives 90, 100 gives 70, 64 gives 45, and 0 stays
-                        // 0.
+                        // In integer arithmetic 1 gives 30, 100 gives 77 and 127 gives 90; 0 stays
+                        // 0, so a note-off stays one.
                         int velocity = ((NoteEvent)note).Velocity;
-                        int velocityScaled = volumeMin + ((velocity * 90 / 127) - volumeMin);
+                        int velocityScaled = velocity == 0 ? 0 : 30 + velocity * 60 / 127;
                         // Scaled values top out at 90, so the length test passes for every nonzero
                         // result; zero is skipped because slot 0 holds velocity 1.
                         if (velocityScaled < volumeDistribution.Length && velocityScaled != 0)
@@ -487,7 +486,7 @@ namespace MidiRemapper
                         // what remapping would produce.
                         if (programSettings.volNormalize30_90)
                         {
-                            int velocityScaled = volumeMin + ((velocity * 90 / 127) - volumeMin);
+                            int velocityScaled = velocity == 0 ? 0 : 30 + velocity * 60 / 127;
                             if (velocityScaled < volumeDistribution.Length && velocityScaled != 0)
                                 volumeDistributionModified[velocityScaled - 1]++;
                         }

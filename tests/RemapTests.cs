@@ -10,7 +10,7 @@ namespace MidiRemapper.Tests
 {
     /// <summary>
     /// Each case but the error case sets options in the window's controls, remaps a file with
-    /// patch 30 on channel 2 (notes at 127 and 100, Main Volume 64), patch 50 on channel 3, patch
+    /// patch 30 on channel 2 (notes at 127 and 100, Main Volume 64), patch 48 on channel 3, patch
     /// 125 on channel 5 and drums on channel 10, and reads the written file.
     /// </summary>
     public class RemapTests
@@ -25,7 +25,7 @@ namespace MidiRemapper.Tests
                 new ControlChangeEvent(0, 2, MidiController.MainVolume, 64),
                 new NoteOnEvent(0, 2, 60, 127, 240),
                 new NoteOnEvent(0, 2, 62, 100, 240),
-                new PatchChangeEvent(0, 3, 50),
+                new PatchChangeEvent(0, 3, 48),
                 new NoteOnEvent(0, 3, 64, 80, 240),
                 new PatchChangeEvent(0, 5, 125),
                 new NoteOnEvent(0, 5, 65, 80, 240),
@@ -68,11 +68,11 @@ namespace MidiRemapper.Tests
             MidiEvent[] events = RemapWith(form => { });
             Assert.Equal(new[] { "10:36:80", "1:60:127", "1:62:100" }, Notes(events));
             PatchChangeEvent patch = events.OfType<PatchChangeEvent>().Single();
-            Assert.Equal((1, 1), (patch.Channel, patch.Patch));
+            Assert.Equal((1, 0), (patch.Channel, patch.Patch));
             ControlChangeEvent volume = events.OfType<ControlChangeEvent>().Single();
             Assert.Equal((1, 100), (volume.Channel, volume.ControllerValue));
             Assert.Contains("Patch 30 Distortion Guitar on channel 2 changed to Patch 1 Acoustic Piano", output);
-            Assert.Contains("Patch 50 SynthStrings 1 on channel 3 left unchanged", output);
+            Assert.Contains("Patch 48 String Ensemble 1 on channel 3 left unchanged", output);
         }
 
         [Fact]
@@ -96,7 +96,7 @@ namespace MidiRemapper.Tests
                 Find<CheckedListBox>(form, "groupsList").SetItemChecked(15, true);   // 121-128
             });
             Assert.Equal(new[] { "10:36:80", "1:65:80" }, Notes(events));
-            Assert.Equal(1, events.OfType<PatchChangeEvent>().Single().Patch);
+            Assert.Equal(0, events.OfType<PatchChangeEvent>().Single().Patch);
             Assert.Contains("Patch 30 Distortion Guitar on channel 2 left unchanged", output);
             Assert.Contains("Patch 125 Helicopter on channel 5 changed to Patch 1 Acoustic Piano", output);
         }
@@ -128,7 +128,7 @@ namespace MidiRemapper.Tests
         [Fact]
         public void NormalizeScalesVelocitiesTo90()
         {
-            Assert.Equal(new[] { "10:36:80", "1:60:90", "1:62:70" }, Notes(RemapWith(Flip("volNormalize30_90"))));
+            Assert.Equal(new[] { "10:36:80", "1:60:90", "1:62:77" }, Notes(RemapWith(Flip("volNormalize30_90"))));
         }
 
         [Fact]
