@@ -129,7 +129,7 @@ namespace MidiRemapper
         {
             ApplySettings();
             remapper.CreateVolumeMapFromFile(fileNameBox.Text);
-            remapper.VolAdjustMIIDIFile(fileNameBox.Text);
+            remapper.VolAdjustMIDIFile(fileNameBox.Text);
             outputBox.AppendText(string.Format("Velocities {0} to {1}{2}", Remapper.volumeMin, Remapper.volumeMax, Environment.NewLine));
             for (int i = 0; i < Remapper.volumeDistribution.Length; i++)
             {

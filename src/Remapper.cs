@@ -386,7 +386,7 @@ namespace MidiRemapper
         /// Loads a file and runs VolAdjustMIDITracks on it to fill volumeDistributionModified as a
         /// preview; the loaded copy changes in memory only and is never exported.
         /// </summary>
-        public void VolAdjustMIIDIFile(string filename)
+        public void VolAdjustMIDIFile(string filename)
         {
             MidiFile mfile;
             try
