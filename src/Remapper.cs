@@ -126,7 +126,6 @@ namespace MidiRemapper
         /// </summary>
         public static string DumpMIDIFile(string filename)
         {
-            string retval = "";
             if (filename == "") return "";
             MidiFile mfile;
             try
@@ -137,8 +136,7 @@ namespace MidiRemapper
             {
                 return "";
             }            
-            retval = string.Format("{0}", mfile);
-            return retval;
+            return string.Format("{0}", mfile);
         }                
 
         /// <summary>
@@ -167,7 +165,6 @@ namespace MidiRemapper
                     // over in this pass.
                     if (me.GetType() == typeof(PatchChangeEvent))
                     {
-                        MidiCommandCode code = me.CommandCode;
                         int patch = ((PatchChangeEvent)me).Patch + 1;
 
                         // Set to false for "all un-checked" scenario, where they specifically choose the patches to remap
@@ -274,7 +271,6 @@ namespace MidiRemapper
                         // still copied when channel 10 is kept.
                         if (me.Channel != 10)       // Skip over any drum channel code, let's not mess with that
                         {
-                            MidiCommandCode code = me.CommandCode;
                             int patch = ((PatchChangeEvent)me).Patch + 1;
 
                             // Set to false for "all not checked" scenario, where they specifically choose the patches to remap
@@ -591,7 +587,6 @@ namespace MidiRemapper
                     {
                         if (me.Channel != 10)
                         {
-                            MidiCommandCode code = me.CommandCode;
                             int patch = ((PatchChangeEvent)me).Patch;
 
                             outBox.AppendText(string.Format("Patch {0} {1} on channel {2}{3}", patch, PatchChangeEvent.GetPatchName(patch), me.Channel, Environment.NewLine));
