@@ -332,7 +332,7 @@ namespace MidiRemapper
                     System.Type eventType = me.GetType();
                     // Check the channels list to see if we should export event for this channel:
                     // Export events that are on our channel list.  Also keep meta events
-                    if ( (programSettings.keepAllChannels || trackInfo[track].channelsToKeep.Contains(me.Channel) || (me.Channel == 10 && !programSettings.noPercussion && !programSettings.excludeChannels[9]) || (int)me.CommandCode == 0xFF) ||  me.Channel == 1)
+                    if ( (programSettings.keepAllChannels || trackInfo[track].channelsToKeep.Contains(me.Channel) || (me.Channel == 10 && !programSettings.noPercussion && !programSettings.excludeChannels[9]) || me.CommandCode == MidiCommandCode.MetaEvent) ||  me.Channel == 1)
                     {
                         // The else belongs to the inner if, so channel 10 moves to channel 1 only
                         // when doNotChangeChannel10 is false, while every other kept channel
