@@ -410,33 +410,33 @@ namespace MidiRemapper
             
             foreach (IList<MidiEvent> track in eventsForFile)
             {
-                foreach (MidiEvent note in track)
+                foreach (MidiEvent me in track)
                 {
                     // Set each channel volume event to 100, if checked in the options
-                    System.Type eventType = note.GetType();
+                    System.Type eventType = me.GetType();
                     if ( programSettings.volSetChanVol100 && eventType == typeof(ControlChangeEvent))
                     {
-                        if (((ControlChangeEvent)note).Controller == MidiController.MainVolume)
+                        if (((ControlChangeEvent)me).Controller == MidiController.MainVolume)
                         {
                             // Change the controller value to 100
-                            Output(string.Format("FOUND VOLUME: {0} Event type: {1}  Command Code: {2} ", note.Channel, eventType, note.CommandCode));
-                            ((ControlChangeEvent)note).ControllerValue = 100;
+                            Output(string.Format("FOUND VOLUME: {0} Event type: {1}  Command Code: {2} ", me.Channel, eventType, me.CommandCode));
+                            ((ControlChangeEvent)me).ControllerValue = 100;
                         }
                     }                    
 
                     // We'll scale any note velocities that are NOT on the drum channel
-                    if (note.Channel != 10 && programSettings.volNormalize30_90 && note.CommandCode == MidiCommandCode.NoteOn)
+                    if (me.Channel != 10 && programSettings.volNormalize30_90 && me.CommandCode == MidiCommandCode.NoteOn)
                     {
                         // In integer arithmetic 1 gives 30, 100 gives 77 and 127 gives 90; 0 stays
                         // 0, so a note-off stays one.
-                        int velocity = ((NoteEvent)note).Velocity;
+                        int velocity = ((NoteEvent)me).Velocity;
                         int velocityScaled = velocity == 0 ? 0 : 30 + velocity * 60 / 127;
                         // Scaled values top out at 90, so the length test passes for every nonzero
                         // result; zero is skipped because slot 0 holds velocity 1.
                         if (velocityScaled < volumeDistribution.Length && velocityScaled != 0)
                             volumeDistributionModified[velocityScaled - 1]++;
 
-                        ((NoteEvent)note).Velocity = velocityScaled;
+                        ((NoteEvent)me).Velocity = velocityScaled;
                     }
                 }
             }
@@ -535,13 +535,13 @@ namespace MidiRemapper
             volumeMin = 127;
             foreach (IList<MidiEvent> track in midiTracks)
             {
-                foreach (MidiEvent note in track)
+                foreach (MidiEvent me in track)
                 {
-                    if (note.Channel == 10)   // Skip drum channel
+                    if (me.Channel == 10)   // Skip drum channel
                         continue;
-                    if (note.CommandCode == MidiCommandCode.NoteOn)
+                    if (me.CommandCode == MidiCommandCode.NoteOn)
                     {
-                        int velocity = ((NoteEvent)note).Velocity;                        
+                        int velocity = ((NoteEvent)me).Velocity;                        
                         if (velocity <= volumeDistribution.Length && velocity != 0)
                             volumeDistribution[velocity - 1]++;
                         if (velocity > volumeMax)
